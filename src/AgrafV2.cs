@@ -146,6 +146,7 @@ namespace AgrafV2
 				} else
 				{
 					window.MaximumSize = window.MinimumSize = new Size(int.Parse(lineparts[4]), int.Parse(lineparts[5]));
+					window.StartPosition = FormStartPosition.Manual;
 					window.SetBounds (int.Parse(lineparts[2]), int.Parse(lineparts[3]), int.Parse(lineparts[4]), int.Parse(lineparts[5]));
 				}
 

@@ -106,10 +106,9 @@ namespace AgrafV2
 				if ( Environment.GetEnvironmentVariables().Contains(env) )
 				{
 					line = line.Remove(percentage, (percentage2 - percentage) + 1).Insert(percentage, Environment.GetEnvironmentVariable(env));
+					percentage2 = percentage + Environment.GetEnvironmentVariable(env).Length - 1;
 				}
-				// Resumes after the closing percent of the original text; if a substitution
-				// changed the line length, this index no longer lines up with the rewritten
-				// string.
+				// Resumes after the closing percent, or after the inserted value.
 				percentage = percentage2;
 				
 				

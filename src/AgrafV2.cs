@@ -240,10 +240,8 @@ namespace AgrafV2
 
 				if (!KeepAliveMode) 
 				{
-					// Seeds the bare name in values but the indexed name [0] in the environment;
-					// later edits store lines only under indexed names.
-					values[lineparts [1]] = string.Empty;
-					Environment.SetEnvironmentVariable ( string.Format("{0}[{1}]", lineparts [1], 0), string.Empty);
+					values[string.Format("{0}[{1}]", lineparts [1], 0)] = lineparts [2];
+					Environment.SetEnvironmentVariable ( string.Format("{0}[{1}]", lineparts [1], 0), lineparts [2]);
 				}
 
 				TextBox multieditTextbox = new TextBox ();
@@ -257,15 +255,14 @@ namespace AgrafV2
 					string newctext = multieditTextbox.Text;
 					if (!KeepAliveMode)
 					{
-						// Clears every variable and value whose name starts with this control's
-						// name, so lines that no longer exist do not linger. Any other name
-						// sharing that prefix is cleared as well.
+						// Clears this control's own name[i] variables and values, so lines that no
+						// longer exist do not linger.
 						var envVars = Environment.GetEnvironmentVariables().Keys.Cast<string>().ToList();
-						foreach (string env in envVars.Where((aj) => aj.StartsWith(lineparts[1])))
+						foreach (string env in envVars.Where((aj) => aj.StartsWith(lineparts[1] + "[")))
 						{
 							Environment.SetEnvironmentVariable(env, string.Empty);
 						}
-						var oldvals = values.Where((ak) => ak.Key.StartsWith(lineparts[1])).ToList();
+						var oldvals = values.Where((ak) => ak.Key.StartsWith(lineparts[1] + "[")).ToList();
 						foreach (var oldval in oldvals)
 						{
 							values.Remove(oldval.Key);
@@ -274,15 +271,13 @@ namespace AgrafV2
 					{
 						// In keepalive mode, every old line index is first printed as empty, then
 						// the current lines are printed, so a reader can drop stale entries.
-						string[] oldlines = oldtext.Split('\n');
+						string[] oldlines = oldtext.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
 						for (int i = 0; i < oldlines.Length; i++)
 						{
 							Console.WriteLine ("{0}[{1}] :", lineparts [1], i);
 						}
 					}
-					// Splitting on '\n' alone leaves the '\r' of Windows line breaks at the end of
-					// each line but the last.
-					string[] lines = newctext.Split ('\n');
+					string[] lines = newctext.Split (new[] { "\r\n", "\n" }, StringSplitOptions.None);
 					for (int i = 0; i < lines.Length; i++)
 					{
 						if (KeepAliveMode)

@@ -376,8 +376,11 @@ namespace AgrafV2
 				slider.Maximum = int.Parse(lineparts[4]);
 				slider.Value = int.Parse(lineparts[2]);
 				slider.LargeChange = slider.SmallChange = int.Parse(lineparts[5]);
-				// Scroll fires only on user moves, so the initial value is never recorded or
-				// printed.
+				if (!KeepAliveMode)
+				{
+					values[lineparts [1]] = slider.Value.ToString();
+					Environment.SetEnvironmentVariable (lineparts [1], slider.Value.ToString());
+				}
 				slider.Scroll += (object sender, EventArgs e) => {
 					if (KeepAliveMode)
 					{

@@ -442,7 +442,7 @@ namespace AgrafV2
 						Environment.SetEnvironmentVariable (lineparts [1], FileTextBox.Text);
 					}
 				};
-				fchooser.Title = lineparts[5];
+				fchooser.InitialDirectory = lineparts[4];
 				fchooser.FileOk += (object sender, System.ComponentModel.CancelEventArgs e) => {
 					string[] files = fchooser.FileNames;
 					

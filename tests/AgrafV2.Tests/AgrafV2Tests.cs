@@ -22,9 +22,9 @@ namespace AgrafV2.Tests
 		}
 
 		// Builds and shows the window from the given "::" lines, as Main does.
-		static void Show(bool keepAlive, params string[] lines)
+		static void Show(params string[] lines)
 		{
-			MainClass.KeepAliveMode = keepAlive;
+			MainClass.KeepAliveMode = false;
 			MainClass.values.Clear();
 			MainClass.WindowInit();
 			foreach (string line in lines)
@@ -116,12 +116,12 @@ namespace AgrafV2.Tests
 		[Fact]
 		public void WindowTakesTitleSizeAndPosition()
 		{
-			Show(false, "::window \"Placed\" 300 200 220 120");
+			Show("::window \"Placed\" 300 200 220 120");
 			Assert.Equal("Placed", MainClass.window.Text);
 			Assert.Equal(new Rectangle(300, 200, 220, 120), MainClass.window.Bounds);
 
 			Dispose();
-			Show(false, "::window \"Sized\" 240 130");
+			Show("::window \"Sized\" 240 130");
 			Assert.Equal("Sized", MainClass.window.Text);
 			Assert.Equal(new Size(240, 130), MainClass.window.Size);
 		}
@@ -129,7 +129,7 @@ namespace AgrafV2.Tests
 		[Fact]
 		public void TextShowsALabel()
 		{
-			Show(false, "::text \"Hello there\" 5 6 100 20");
+			Show("::text \"Hello there\" 5 6 100 20");
 			Label label = Control<Label>();
 			Assert.Equal("Hello there", label.Text);
 			Assert.Equal(new Rectangle(5, 6, 100, 20), label.Bounds);
@@ -138,7 +138,7 @@ namespace AgrafV2.Tests
 		[Fact]
 		public void EditReportsItsTextAndPasswordMasksIt()
 		{
-			Show(false, "::edit user \"me\" 10 10 100 20", "::edit pass \"\" 10 40 100 20 password");
+			Show("::edit user \"me\" 10 10 100 20", "::edit pass \"\" 10 40 100 20 password");
 			Assert.Equal("me", MainClass.values["user"]);
 			Assert.False(Control<TextBox>(0).UseSystemPasswordChar);
 			Assert.True(Control<TextBox>(1).UseSystemPasswordChar);
@@ -151,7 +151,7 @@ namespace AgrafV2.Tests
 		[Fact]
 		public void MultiEditReportsCleanLinesAndLeavesOtherControls()
 		{
-			Show(false, "::edit notes \"keep\" 10 10 100 20", "::multiedit note \"first line\" 10 40 100 60");
+			Show("::edit notes \"keep\" 10 10 100 20", "::multiedit note \"first line\" 10 40 100 60");
 			Assert.Equal("first line", MainClass.values["note[0]"]);
 
 			TextBox box = Control<TextBox>(1);
@@ -167,7 +167,7 @@ namespace AgrafV2.Tests
 		[Fact]
 		public void CheckBoxReportsOneOrZero()
 		{
-			Show(false, "::checkbox agree \"Agree\" false 10 10 100 20");
+			Show("::checkbox agree \"Agree\" false 10 10 100 20");
 			Assert.Equal("0", MainClass.values["agree"]);
 			Control<CheckBox>().Checked = true;
 			Assert.Equal("1", MainClass.values["agree"]);
@@ -176,7 +176,7 @@ namespace AgrafV2.Tests
 		[Fact]
 		public void RadioClickChecksItAndUnchecksOnlyItsGroup()
 		{
-			Show(false, "::radio red \"Red\" true colour 10 10 80 20", "::radio blue \"Blue\" false colour 100 10 80 20",
+			Show("::radio red \"Red\" true colour 10 10 80 20", "::radio blue \"Blue\" false colour 100 10 80 20",
 				"::radio big \"Big\" true size 10 40 80 20");
 			Assert.Equal("1", MainClass.values["red"]);
 
@@ -190,7 +190,7 @@ namespace AgrafV2.Tests
 		[Fact]
 		public void SliderReportsItsValue()
 		{
-			Show(false, "::slider vol 5 0 10 1 10 10 200 30");
+			Show("::slider vol 5 0 10 1 10 10 200 30");
 			Assert.Equal("5", MainClass.values["vol"]);
 
 			TrackBar slider = Control<TrackBar>();
@@ -207,7 +207,7 @@ namespace AgrafV2.Tests
 			{
 				SystemIcons.Warning.Save(stream);
 			}
-			Show(false, "::icon \"" + file + "\"");
+			Show("::icon \"" + file + "\"");
 			Assert.Equal(SystemIcons.Warning.Size, MainClass.window.Icon.Size);
 		}
 
@@ -218,7 +218,7 @@ namespace AgrafV2.Tests
 			Directory.CreateDirectory(dir);
 			string file = Path.Combine(dir, "pick.txt");
 			File.WriteAllText(file, "x");
-			Show(false, "::file f \"pick\" open \"" + dir + "\" \"Choose one\" 10 10 200 25");
+			Show("::file f \"pick\" open \"" + dir + "\" \"Choose one\" 10 10 200 25");
 
 			string title = null, lookIn = null;
 			Timer timer = new Timer { Interval = 300 };
@@ -245,7 +245,7 @@ namespace AgrafV2.Tests
 		{
 			Environment.SetEnvironmentVariable("LONGNAME", "x");
 			Environment.SetEnvironmentVariable("B", "yz");
-			Show(false, "::edit first \"%LONGNAME%%B% %B%\" 10 10 100 20", "::text \"%first% %UNSET_VAR% ^%B%\" 10 40 200 20");
+			Show("::edit first \"%LONGNAME%%B% %B%\" 10 10 100 20", "::text \"%first% %UNSET_VAR% ^%B%\" 10 40 200 20");
 			Assert.Equal("xyz yz", MainClass.values["first"]);
 			Assert.Equal("xyz yz %UNSET_VAR% ^%B%", Control<Label>().Text);
 		}

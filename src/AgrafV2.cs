@@ -20,6 +20,7 @@ namespace AgrafV2
 		public static Dictionary<string, string> radioGroups = new Dictionary<string, string>();
 
 
+		[STAThread]
 		public static int Main (string[] args)
 		{
 			//GuiFile <function name> [/keepalive]

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Text;
 using System.Drawing;
-using System.IO.Pipes;
 
 namespace AgrafV2
 {

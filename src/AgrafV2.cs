@@ -252,17 +252,17 @@ namespace AgrafV2
 				
 				
 				multieditTextbox.TextChanged += (object sender, EventArgs e) => {
-					string newctext = multieditTextbox.Text;
+					string newText = multieditTextbox.Text;
 					if (!KeepAliveMode)
 					{
 						// Clears this control's own name[i] variables and values, so lines that no
 						// longer exist do not linger.
 						var envVars = Environment.GetEnvironmentVariables().Keys.Cast<string>().ToList();
-						foreach (string env in envVars.Where((aj) => aj.StartsWith(lineparts[1] + "[")))
+						foreach (string env in envVars.Where((name) => name.StartsWith(lineparts[1] + "[")))
 						{
 							Environment.SetEnvironmentVariable(env, string.Empty);
 						}
-						var oldvals = values.Where((ak) => ak.Key.StartsWith(lineparts[1] + "[")).ToList();
+						var oldvals = values.Where((entry) => entry.Key.StartsWith(lineparts[1] + "[")).ToList();
 						foreach (var oldval in oldvals)
 						{
 							values.Remove(oldval.Key);
@@ -277,7 +277,7 @@ namespace AgrafV2
 							Console.WriteLine ("{0}[{1}] :", lineparts [1], i);
 						}
 					}
-					string[] lines = newctext.Split (new[] { "\r\n", "\n" }, StringSplitOptions.None);
+					string[] lines = newText.Split (new[] { "\r\n", "\n" }, StringSplitOptions.None);
 					for (int i = 0; i < lines.Length; i++)
 					{
 						if (KeepAliveMode)
@@ -290,7 +290,7 @@ namespace AgrafV2
 						}
 					}
 					// Kept for the next change so the number of old lines to blank is known.
-					oldtext = newctext;
+					oldtext = newText;
 				};
 				multieditTextbox.SetBounds (int.Parse (lineparts [3]), int.Parse (lineparts [4]), int.Parse (lineparts [5]), int.Parse (lineparts [6]));
 				
@@ -322,20 +322,20 @@ namespace AgrafV2
 				radio.Checked = bool.Parse(lineparts[3]);
 				if (!KeepAliveMode) 
 				{
-					bool radioData =  radio.Checked;
-					values[lineparts [1]] = radioData ? "1" : "0";
-					Environment.SetEnvironmentVariable (lineparts [1], radioData ? "1" : "0");
+					bool isChecked =  radio.Checked;
+					values[lineparts [1]] = isChecked ? "1" : "0";
+					Environment.SetEnvironmentVariable (lineparts [1], isChecked ? "1" : "0");
 				}
 				
 				radio.CheckedChanged += (object sender, EventArgs e) => {
-					bool radioData = radio.Checked;
+					bool isChecked = radio.Checked;
 					if (KeepAliveMode)
 					{
-						Console.WriteLine ("{0}:{1}", lineparts [1], radioData ? "1" : "0");
+						Console.WriteLine ("{0}:{1}", lineparts [1], isChecked ? "1" : "0");
 					} else
 					{
-						values [lineparts [1]] = radioData ? "1" : "0";
-						Environment.SetEnvironmentVariable (lineparts [1], radioData ? "1" : "0");
+						values [lineparts [1]] = isChecked ? "1" : "0";
+						Environment.SetEnvironmentVariable (lineparts [1], isChecked ? "1" : "0");
 					}
 				};
 				radio.SetBounds (int.Parse (lineparts [5]), int.Parse (lineparts [6]), int.Parse (lineparts [7]), int.Parse (lineparts [8]));
@@ -349,19 +349,19 @@ namespace AgrafV2
 				check.Text = lineparts[2];
 				if (!KeepAliveMode) 
 				{
-					bool radioData = check.Checked;
-					values[lineparts [1]] = radioData ? "1" : "0";
-					Environment.SetEnvironmentVariable (lineparts [1], radioData ? "1" : "0");
+					bool isChecked = check.Checked;
+					values[lineparts [1]] = isChecked ? "1" : "0";
+					Environment.SetEnvironmentVariable (lineparts [1], isChecked ? "1" : "0");
 				}
 				check.CheckedChanged += (object sender, EventArgs e) => {
-					bool radioData = check.Checked;
+					bool isChecked = check.Checked;
 					if (KeepAliveMode)
 					{
-						Console.WriteLine ("{0}:{1}", lineparts [1], radioData ? "1" : "0");
+						Console.WriteLine ("{0}:{1}", lineparts [1], isChecked ? "1" : "0");
 					} else
 					{
-						values [lineparts [1]] = radioData ? "1" : "0";
-						Environment.SetEnvironmentVariable (lineparts [1], radioData ? "1" : "0");
+						values [lineparts [1]] = isChecked ? "1" : "0";
+						Environment.SetEnvironmentVariable (lineparts [1], isChecked ? "1" : "0");
 					}
 				};
 				check.SetBounds (int.Parse (lineparts [4]), int.Parse (lineparts [5]), int.Parse (lineparts [6]), int.Parse (lineparts [7]));
@@ -480,7 +480,7 @@ namespace AgrafV2
 			bool inQuotes = false;
 			bool partStarted = false;
 
-			char lp = '\0';
+			char lastChar = '\0';
 
 			for (int i = 0; i < argsString.Length; i++)
 			{
@@ -489,7 +489,7 @@ namespace AgrafV2
 				if (c == '\\' && !escape)
 				{
 					escape = true;
-					lp = c;
+					lastChar = c;
 					continue;
 				}
 
@@ -497,7 +497,7 @@ namespace AgrafV2
 				{
 					currentPart.Append(c);
 					escape = false;
-					lp = c;
+					lastChar = c;
 					continue;
 				}
 
@@ -508,12 +508,12 @@ namespace AgrafV2
 
 					// Two quotes in a row inside a quoted part produce one literal quote, e.g.
 					// "a""b" gives a"b.
-					if (inQuotes && lp == '\"')
+					if (inQuotes && lastChar == '\"')
 					{
 						currentPart.Append(c);
 					}
 
-					lp = c;
+					lastChar = c;
 					continue;
 				}
 
@@ -521,7 +521,7 @@ namespace AgrafV2
 				{
 					currentPart.Append(c);
 					escape = false;
-					lp = c;
+					lastChar = c;
 					continue;
 				}
 
@@ -542,7 +542,7 @@ namespace AgrafV2
 
 					currentPart.Clear();
 					partStarted = false;
-					lp = c;
+					lastChar = c;
 					continue;
 				}
 
@@ -553,7 +553,7 @@ namespace AgrafV2
 				}
 
 				currentPart.Append(c);
-				lp = c;
+				lastChar = c;
 			}
 
 			if (currentPart.Length > 0 || partStarted)

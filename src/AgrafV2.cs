@@ -438,7 +438,7 @@ namespace AgrafV2
 						Console.WriteLine ("{0}:{1}", lineparts [1], FileTextBox.Text);
 					} else
 					{
-						values [lineparts [1]] = string.Join(";", FileTextBox.Text);
+						values [lineparts [1]] = FileTextBox.Text;
 						Environment.SetEnvironmentVariable (lineparts [1], FileTextBox.Text);
 					}
 				};
@@ -508,7 +508,7 @@ namespace AgrafV2
 
 					// Two quotes in a row inside a quoted part produce one literal quote, e.g.
 					// "a""b" gives a"b.
-					if (inQuotes && lastChar == '\"')
+					if (inQuotes && lastChar == '"')
 					{
 						currentPart.Append(c);
 					}

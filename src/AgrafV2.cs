@@ -446,7 +446,7 @@ namespace AgrafV2
 				fchooser.FileOk += (object sender, System.ComponentModel.CancelEventArgs e) => {
 					string[] files = fchooser.FileNames;
 					
-					// convert it to a string with every progressively separated by ;
+					// Joins the chosen paths with ;.
 					
 					FileTextBox.Text = string.Join(";", files);
 					
